@@ -8,7 +8,6 @@ using QuaraNo.Cms.OAuthServices.Controllers;
 using QuaraNo.Cms.Requests;
 using QuaraNo.Orm.Entities;
 using QuaraNo.Common.Extensions;
-using QuaraNo.Common.Imaging;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using QuaraNo.Common.Mimetypes;
