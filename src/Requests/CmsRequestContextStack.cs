@@ -43,7 +43,9 @@ namespace QuaraNo.Cms.Requests
 
     public class DomainRequestService(IConfiguration configuration) : IDomainRequestService
     {
-        public DomainRequestResult GetDefault() => configuration.GetSection("DefaultDomain").Get<DomainRequestResult>();
+        readonly DomainRequestResult defaultDomain = configuration.GetSection("DefaultDomain").Get<DomainRequestResult>();
+
+        public DomainRequestResult GetDefault() => defaultDomain;
     }
 
     public static class ServiceScopeExtensions
