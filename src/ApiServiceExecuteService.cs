@@ -101,7 +101,7 @@ namespace QuaraNo.Cms.ApiService
             // resolves to nothing.
             DownloadRequestHelper.Add(download);
 
-            var tempUrl = "/api/service/download/" + download.Key + "/" + fileModel.Filename;
+            var tempUrl = "/api/service/download/" + download.Key + "/" + Uri.EscapeDataString(fileModel.Filename);
 
             return urlHelper.Canonical(requestContext, tempUrl);
         }

@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using QuaraNo.Cms.ApiService.Examples;
 using QuaraNo.Cms.Common;
+using QuaraNo.Cms.Download;
 using QuaraNo.Cms.OAuthServices;
 using QuaraNo.Cms.Requests;
 using QuaraNo.Orm.Entities;
@@ -151,6 +152,11 @@ public class ApiServiceTests(WebApplicationFactory<Program> factory) : IClassFix
         Assert.Equal("two 2\none 1\n", await download.Content.ReadAsStringAsync());
         Assert.Equal("text/plain", download.Content.Headers.ContentType.MediaType);
         Assert.Equal("wordcount.txt", download.Content.Headers.ContentDisposition.FileName);
+
+        using var scope = factory.Services.CreateScope();
+        using var context = scope.CreateLocalRequestSystemAccountContext();
+        var url = context.GetService<ApiServiceExecuteService>().GetTemporaryFileDownloadUrl(context, null, new TemporaryUploadedFileModel { File = new FileInfo("a"), Filename = "my file#1?.txt" });
+        Assert.Equal("my file#1?.txt", Uri.UnescapeDataString(new Uri(url).Segments[^1]));
     }
 
     [Fact]
@@ -168,6 +174,7 @@ public class ApiServiceTests(WebApplicationFactory<Program> factory) : IClassFix
         Assert.Equal(HttpStatusCode.InternalServerError, twoFiles.StatusCode);
         Assert.Contains("Upload maximum of 1 file at the time", await twoFiles.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/service/download/unknown/file.txt")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/service/download/%7Bunknown%7D/file.txt")).StatusCode);
     }
 
     [Fact]

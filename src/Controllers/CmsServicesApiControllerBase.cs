@@ -283,7 +283,7 @@ public abstract partial class CmsServicesApiControllerBase<T> : CmsApiController
     public virtual IActionResult Download(string key, string filename)
     {
 
-        var text = new StringBuilder().AppendFormat($"Downloading {key} ({filename}) at {DateTime.Now}").AppendLine();
+        var text = new StringBuilder().Append($"Downloading {key} ({filename}) at {DateTime.Now}").AppendLine();
         // The handler is looked up by key only, with the ambient request context; no access token
         // is checked here.
         var handler = DownloadRequestHelper.Peek(RequestContext, key);
