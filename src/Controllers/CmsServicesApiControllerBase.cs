@@ -105,7 +105,7 @@ public abstract partial class CmsServicesApiControllerBase<T> : CmsApiController
         var serviceName = GetServiceName();
         // The token needs both the generic upload scope and the service's own scope. Because this
         // is a set, a service named "ApiServiceUpload" yields a single scope.
-        HashSet<string> scopes = ["ApiServiceUpload", serviceName];
+        HashSet<string> scopes = [ApiServiceExecuteService.ScopeApiServiceUpload, serviceName];
         // Exactly one file is accepted. An empty or null list is an invalid request, and two or
         // more files throw.
         if (fileUpload is null || fileUpload.IsEmpty())
