@@ -241,14 +241,13 @@ public abstract partial class CmsServicesApiControllerBase<T> : CmsApiController
         using var request = GetOauthRequestContext(helper, serviceName, access_token);
         // The key must decrypt to an activity id under the request's key. Anything else is an
         // invalid request.
-        var encodedKey = request.EncryptedKey().Retrieve<uint?>(key);
-        if (encodedKey is null)
+        var activityId = request.EncryptedKey().Retrieve<uint?>(key);
+        if (activityId is null)
         {
             throw new InvalidRequestException();
         }
 
-        uint activityId = encodedKey.Value;
-        var activity = ActivitiesService.FetchById<ApiServicesExecuteActivity>(helper, activityId)
+        var activity = ActivitiesService.FetchById<ApiServicesExecuteActivity>(helper, activityId.Value)
                     ?? throw new InvalidRequestException();
         
         var response = CreateResponse();
