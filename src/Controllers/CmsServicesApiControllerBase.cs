@@ -265,11 +265,11 @@ public abstract partial class CmsServicesApiControllerBase<T> : CmsApiController
                 response.Succes = false;
                 response.Data = "pending";
                 break;
-            case var complete and 100:
+            case 100:
                 response.Succes = true;
                 response.Data = activity.Output;
                 break;
-            case var _:
+            default:
                 response.Succes = false;
                 response.Data = "running";
                 break;
