@@ -164,8 +164,8 @@ public abstract partial class CmsServicesApiControllerBase<T> : CmsApiController
         using var helper = EntityHelper.Create();
         using var request = GetOauthRequestContext(helper, serviceName, access_token);
 
-        var service = (GetRequestedApiService()) ?? throw new Exception("Service not available");
-        var validate = service.Validate(request, model,cancellationToken) as VerboseResultBase;
+        var service = GetRequestedApiService() ?? throw new Exception("Service not available");
+        var validate = service.Validate(request, model,cancellationToken);
         var response = CreateResponse();
         response.Succes = validate.Succes;
         if (!response.Succes)
@@ -186,7 +186,7 @@ public abstract partial class CmsServicesApiControllerBase<T> : CmsApiController
         // Only services that also implement IApiServicePostService can take direct posts. Their
         // result is returned unchanged.
         var service = (GetRequestedApiService() as IApiServicePostService) ?? throw new Exception("Service not available");
-        var execute = service.Post(request, HttpContext.RequestAborted, model) as VerboseResultBase;
+        var execute = service.Post(request, HttpContext.RequestAborted, model);
         
         return Json(execute);
     }    
@@ -197,10 +197,10 @@ public abstract partial class CmsServicesApiControllerBase<T> : CmsApiController
         using var helper = EntityHelper.Create();
         using var request = GetOauthRequestContext(helper, serviceName, access_token);
 
-        var service = (GetRequestedApiService()) ?? throw new Exception("Service not available");
+        var service = GetRequestedApiService() ?? throw new Exception("Service not available");
         // Input is validated before anything is persisted, so a rejected model leaves no activity
         // behind.
-        var validate = service.Validate(request, model, HttpContext.RequestAborted) as VerboseResultBase;
+        var validate = service.Validate(request, model, HttpContext.RequestAborted);
         var response = CreateResponse();
         
         if (!validate.Succes)
