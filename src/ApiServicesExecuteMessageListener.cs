@@ -127,7 +127,7 @@ namespace QuaraNo.Cms.ApiService
 
         protected virtual VerboseResultBase HandleActivity(CmsRequestContext requestContext, CancellationToken cancellationToken, ApiServicesExecuteActivity activity)
         {
-            var t = activity.ServiceType ?? throw new Exception($"ServiceType is missing");
+            var t = activity.ServiceType ?? throw new Exception("ServiceType is missing");
 
             var service = requestContext.GetService(t);
 
@@ -136,7 +136,7 @@ namespace QuaraNo.Cms.ApiService
             if (service == null)
                 service = Activator.CreateInstance(t);
 
-            var backgroundService = service as IApiServiceBackgroundService ?? throw new Exception($"ServiceType can't be instantiated");
+            var backgroundService = service as IApiServiceBackgroundService ?? throw new Exception("ServiceType can't be instantiated");
 
             return backgroundService.Execute(requestContext, activity.Input, cancellationToken);
         }
